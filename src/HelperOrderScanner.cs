@@ -142,7 +142,7 @@ namespace Sylerix
             foreach (var rawLine in lines)
             {
                 var line = Normalize(rawLine);
-                if (line.Length < 2)
+                if (ShouldIgnore(line))
                 {
                     continue;
                 }
@@ -459,7 +459,7 @@ namespace Sylerix
         /// Lower-cases invariantly and keeps letters, digits and anything at or above U+4E00.
         /// Spaces and punctuation are dropped.
         /// </summary>
-        private static string Normalize(string value)
+        internal static string Normalize(string value)
         {
             var result = new StringBuilder();
             var normalized = (value ?? string.Empty).ToLowerInvariant();

@@ -701,7 +701,7 @@ namespace Sylerix
                 var activeIds = new HashSet<int>(_overlay.Selections.Select(selection => selection.Recipe.itemId));
                 query = query.Where(recipe => activeIds.Contains(recipe.itemId));
             }
-            if (_methodFilter != "全部") query = query.Where(recipe => recipe.cookingMethod == _methodFilter);
+            if (_methodFilter != "全部") query = query.Where(recipe => (string.IsNullOrWhiteSpace(recipe.cookingMethod) ? "其他" : recipe.cookingMethod) == _methodFilter);
 
             IList<string> queries = FuzzyMatcher.SplitQueries(_submittedSearchText);
             var ranked = query
@@ -877,7 +877,7 @@ namespace Sylerix
                     _overlay.ContainsRecipe(recipe.itemId),
                     isPrerequisite,
                     expandablePrerequisites,
-                    _expandedPrerequisiteRoots.Contains(recipe.itemId));
+                    _expandedPrerequisiteRoots.Contains(recipe.itemId), 0);
                 card.AddRequested += delegate(object sender, EventArgs eventArgs)
                 {
                     RecipeCard selectedCard = (RecipeCard)sender;
@@ -997,7 +997,7 @@ namespace Sylerix
                 itemId => _favorites.Contains(itemId),
                 itemId => _overlay.ContainsRecipe(itemId),
                 HandleHelperAddRequested,
-                HandleHelperFavoriteRequested);
+                HandleHelperFavoriteRequested, null);
             // Negative coordinates mean no saved helper position, so the window is placed next to
             // the main window.
             if (_settings.HelperX < 0 || _settings.HelperY < 0) PlaceHelperBesideMain(_helperForm);
