@@ -5,6 +5,7 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
@@ -154,9 +155,19 @@ namespace Windows.Media.Ocr
         {
             return Task.Run(() =>
             {
+                // GameTextRecognizer enlarges the capture threefold with hard edges, which suits the
+                // Windows engine, but tesseract misreads such large, blocky glyphs. Drawn smoothly
+                // at two fifths of that size, it read the most order lines in trials.
+                Bitmap source = bitmap.Bitmap;
+                using (Bitmap reduced = new Bitmap(Math.Max(1, source.Width * 2 / 5), Math.Max(1, source.Height * 2 / 5)))
                 using (MemoryStream png = new MemoryStream())
                 {
-                    bitmap.Bitmap.Save(png, ImageFormat.Png);
+                    using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(reduced))
+                    {
+                        graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                        graphics.DrawImage(source, new Rectangle(Point.Empty, reduced.Size));
+                    }
+                    reduced.Save(png, ImageFormat.Png);
                     // Like the Windows engine, read every line wherever it stands: tesseract's
                     // sparse-text mode, since its page layout mode loses lines of a screen capture.
                     return new OcrResult(RunTesseract("stdin stdout --psm 11 -l " + _tesseractLanguage, png.ToArray()));

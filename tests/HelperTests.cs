@@ -9,7 +9,7 @@ namespace Sylerix.Tests
 {
     public class HelperTests
     {
-        private static readonly string[] Orders = { "水果沙拉", "高汤", "烤鸡翅" };
+        private static readonly string[] Orders = { "清蒸鱼", "番茄炒蛋", "米酒" };
 
         /// <summary>
         /// A window standing in for the game's order list, at the right edge of the screen where
@@ -33,7 +33,8 @@ namespace Sylerix.Tests
                 form.Controls.Add(new Label
                 {
                     Text = lines[index],
-                    Font = new Font("Microsoft YaHei UI", 16F),
+                    // 24 px text, which tesseract misreads when it is handed the enlarged capture as it is.
+                    Font = new Font("Microsoft YaHei UI", 24F, GraphicsUnit.Pixel),
                     ForeColor = Color.Black,
                     AutoSize = true,
                     Location = new Point(40, 120 + index * 50)
@@ -69,10 +70,10 @@ namespace Sylerix.Tests
                     var helper = Ui.Field<HelperModeForm>(form, "_helperForm");
                     var cards = Ui.Field<List<RecipeCard>>(helper, "_cards");
                     Assert.True(Ui.WaitFor(() => cards.Count == 3, 20000));
-                    Assert.Equal(new[] { "1.  水果沙拉", "2.  高汤", "3.  烤鸡翅" }, cards.Select(card => Ui.Text(card, "_nameLabel")));
+                    Assert.Equal(new[] { "1.  清蒸鱼", "2.  番茄炒蛋", "3.  米酒" }, cards.Select(card => Ui.Text(card, "_nameLabel")));
 
                     Ui.Press(cards[1], "▰");
-                    Assert.Equal("高汤", Assert.Single(Ui.Field<RulerOverlayForm>(form, "_overlay").Selections).Recipe.itemName);
+                    Assert.Equal("番茄炒蛋", Assert.Single(Ui.Field<RulerOverlayForm>(form, "_overlay").Selections).Recipe.itemName);
                     Assert.Equal("✓", Ui.Field<Button>(cards[1], "_addButton").Text);
                 }
             }));
@@ -86,12 +87,12 @@ namespace Sylerix.Tests
                 using (var graphics = Graphics.FromImage(picture))
                 {
                     graphics.Clear(Color.White);
-                    graphics.DrawString("水果沙拉\n高汤", new Font("Microsoft YaHei UI", 16F), Brushes.Black, 20, 10);
+                    graphics.DrawString("清蒸鱼\n番茄炒蛋", new Font("Microsoft YaHei UI", 24F, GraphicsUnit.Pixel), Brushes.Black, 20, 10);
                 }
                 string text;
                 string error;
                 Assert.True(GameTextRecognizer.TryRecognize(picture, out text, out error), error);
-                Assert.Equal(new[] { "水果沙拉", "高汤" }, text.Split('\n').Select(line => line.Replace(" ", string.Empty)).Where(line => line.Length > 0));
+                Assert.Equal(new[] { "清蒸鱼", "番茄炒蛋" }, text.Split('\n').Select(line => line.Replace(" ", string.Empty)).Where(line => line.Length > 0));
 
                 var data = Environment.GetEnvironmentVariable("TESSDATA_PREFIX");
                 Environment.SetEnvironmentVariable("TESSDATA_PREFIX", Ui.TempFolder());
