@@ -169,7 +169,11 @@ namespace Sylerix
         private void RebuildCards(IList<Recipe> recipes)
         {
             _results.SuspendLayout();
+            // The removed cards, or the empty-state label, are disposed so their handles do not
+            // pile up while the order list keeps changing.
+            List<Control> removed = _results.Controls.Cast<Control>().ToList();
             _results.Controls.Clear();
+            removed.ForEach(control => control.Dispose());
             _cards.Clear();
             for (int i = 0; i < recipes.Count; i++)
             {

@@ -60,8 +60,9 @@ namespace Sylerix
                     string error;
                     if (!GameTextRecognizer.TryRecognize(bitmap, out text, out error))
                     {
-                        // Only the first failure message is kept.
-                        if (string.IsNullOrWhiteSpace(result.Error))
+                        // Only the first failure message is kept, and none once a screen has
+                        // been read.
+                        if (string.IsNullOrWhiteSpace(result.Error) && result.RecognizedText.Length == 0)
                         {
                             result.Error = error;
                         }

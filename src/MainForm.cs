@@ -860,7 +860,10 @@ namespace Sylerix
             // ResizeRecipeCards runs after ResumeLayout so the scrollbar state it reads is
             // current.
             _results.SuspendLayout();
+            // Removed cards are disposed so their handles do not pile up with every rebuild.
+            List<Control> removed = _results.Controls.Cast<Control>().ToList();
             _results.Controls.Clear();
+            removed.ForEach(control => control.Dispose());
             _visibleCards.Clear();
             var knownRecipeIds = new HashSet<int>(_data.recipes.Select(item => item.itemId));
             foreach (Recipe recipe in recipes)
@@ -1058,7 +1061,10 @@ namespace Sylerix
         {
             if (_selectedList == null) return;
             _selectedList.SuspendLayout();
+            // Removed rows are disposed for the same reason as removed result cards.
+            List<Control> removed = _selectedList.Controls.Cast<Control>().ToList();
             _selectedList.Controls.Clear();
+            removed.ForEach(control => control.Dispose());
             foreach (OverlaySelection selection in _overlay.Selections)
             {
                 Panel row = CreateSelectedRow(selection);
@@ -1208,6 +1214,8 @@ namespace Sylerix
                 BackColor = Theme.Surface,
                 ForeColor = Theme.Ink
             };
+            // The menu closes before its item's Click runs, so it is disposed once that has run.
+            menu.Closed += delegate { BeginInvoke(new Action(menu.Dispose)); };
 
             ToolStripMenuItem all = new ToolStripMenuItem("浏览全部料理");
             all.Click += delegate { OpenCatalog("all", "全部"); };

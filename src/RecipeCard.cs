@@ -177,6 +177,9 @@ public sealed class RecipeCard : UserControl
         MouseLeave += HandleMouseLeave;
         _nameLabel.MouseEnter += HandleMouseEnter;
         _ingredientLabel.MouseEnter += HandleMouseEnter;
+        // The pointer can leave the card straight from a child, which raises no MouseLeave on
+        // the card itself.
+        foreach (Control child in Controls) child.MouseLeave += HandleMouseLeave;
         // Clicking the card background, name or summary acts like the add button.
         Click += (_, _) => RaiseAddRequested();
         Resize += (_, _) => PositionRightControls();
@@ -448,6 +451,20 @@ public sealed class RecipeCard : UserControl
         if (ClientRectangle.Contains(cursor)) return;
         _hovered = false;
         Invalidate();
+    }
+
+    /// <summary>
+    /// The tooltip and the fonts made in the constructor belong to this card alone, and no
+    /// control disposes a font it is given.
+    /// </summary>
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _toolTip.Dispose();
+            foreach (var control in new Control[] { _nameLabel, _variantHint, _prerequisiteButton, _copyButton, _favoriteButton, _addButton, _automationButton }) control.Font.Dispose();
+        }
+        base.Dispose(disposing);
     }
 
     private sealed class IngredientSummaryControl : Control

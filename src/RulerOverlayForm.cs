@@ -41,11 +41,11 @@ namespace Sylerix
         /// visible.
         /// </summary>
         public bool Visible { get { return _visible && _strips.Values.Any(strip => strip.Visible); } }
-        public int Left { get { return _strips.Count == 0 ? _settings.ResetX : _strips.Values.First().Left; } }
+        public int Left { get { return _strips.Count == 0 ? _settings.ResetX : _strips[_selections[0].Recipe.itemId].Left; } }
         /// <summary>
         /// Reports the bar position, not the window top, which is why BarTop is added.
         /// </summary>
-        public int Top { get { return _strips.Count == 0 ? _settings.ResetY : _strips.Values.First().Top + BarTop; } }
+        public int Top { get { return _strips.Count == 0 ? _settings.ResetY : _strips[_selections[0].Recipe.itemId].Top + BarTop; } }
         public bool TopMost
         {
             get { return _topMost; }
@@ -282,7 +282,8 @@ namespace Sylerix
             {
                 return null;
             }
-            RulerStripForm strip = _strips.Values.First();
+            // Slot zero is the first selection's strip; the dictionary's order is not the slot order.
+            RulerStripForm strip = _strips[_selections[0].Recipe.itemId];
             return new Point(strip.Left, strip.Top + BarTop);
         }
 

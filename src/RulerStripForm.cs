@@ -286,9 +286,11 @@ namespace Sylerix
         {
             if (disposing)
             {
-                // These fonts belong to this form alone.
+                // These fonts and the context menu belong to this form alone, and a form does not
+                // dispose its ContextMenuStrip.
                 _infoFont.Dispose();
                 _resetFont.Dispose();
+                if (ContextMenuStrip != null) ContextMenuStrip.Dispose();
             }
             base.Dispose(disposing);
         }

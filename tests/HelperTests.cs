@@ -64,7 +64,7 @@ namespace Sylerix.Tests
         {
             Ui.Run(() => Ui.WithMain(Ui.TempFolder(), form =>
             {
-                using (ShowOrderList())
+                using (var orderList = ShowOrderList())
                 {
                     Ui.Call(form, "OpenHelperWindow");
                     var helper = Ui.Field<HelperModeForm>(form, "_helperForm");
@@ -75,6 +75,12 @@ namespace Sylerix.Tests
                     Ui.Press(cards[1], "▰");
                     Assert.Equal("番茄炒蛋", Assert.Single(Ui.Field<RulerOverlayForm>(form, "_overlay").Selections).Recipe.itemName);
                     Assert.Equal("✓", Ui.Field<Button>(cards[1], "_addButton").Text);
+
+                    // A changed order list rebuilds the cards and disposes the ones it removes.
+                    var shown = cards.ToList();
+                    orderList.Controls[3].Text = string.Empty;
+                    Assert.True(Ui.WaitFor(() => cards.Count == 2, 20000));
+                    Assert.All(shown, card => Assert.True(card.IsDisposed));
                 }
             }));
         }

@@ -29,8 +29,11 @@ namespace Sylerix.Tests
                 Assert.Equal("4 道 · 2 个搜索词", Ui.Text(form, "_resultSummary"));
                 var cards = Ui.Field<FlowLayoutPanel>(form, "_results").Controls.Cast<RecipeCard>().Select(card => card.Recipe.itemName);
                 Assert.Equal(new[] { "高汤", "手擀面", "番茄炒蛋", "鸡汤面" }, cards);
+                var shown = Ui.Field<FlowLayoutPanel>(form, "_results").Controls.Cast<RecipeCard>().ToList();
 
                 Ui.Call(form, "OpenCatalog", "history", "全部");
+                // The rebuild disposes the cards it removes, so their handles do not pile up.
+                Assert.All(shown, card => Assert.True(card.IsDisposed));
                 Assert.Equal(new[] { "高汤" }, Ui.Field<FlowLayoutPanel>(form, "_results").Controls.Cast<RecipeCard>().Select(card => card.Recipe.itemName));
 
                 Ui.Search(form, " ");
