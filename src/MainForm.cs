@@ -1129,6 +1129,8 @@ namespace Sylerix
                 name.Width = Math.Max(80, row.Width - 42);
                 close.Location = new Point(row.Width - 25, 6);
             };
+            // The row's own fonts go with it, as a recipe card's do, since rows are rebuilt often.
+            row.Disposed += delegate { name.Font.Dispose(); close.Font.Dispose(); };
             return row;
         }
 
