@@ -61,7 +61,7 @@ namespace Sylerix
                 using (var stream = file.OpenAsync(Windows.Storage.FileAccessMode.Read).AsTask().GetAwaiter().GetResult())
                 {
                     var decoder = Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream).AsTask().GetAwaiter().GetResult();
-                    using (var software = decoder.GetSoftwareBitmapAsync().AsTask().GetAwaiter().GetResult())
+                    using (var softwareBitmap = decoder.GetSoftwareBitmapAsync().AsTask().GetAwaiter().GetResult())
                     {
                         Windows.Media.Ocr.OcrEngine engine = null;
                         // Any exception here is treated the same as a null engine, meaning the
@@ -79,7 +79,7 @@ namespace Sylerix
                             return false;
                         }
 
-                        var result = engine.RecognizeAsync(software).AsTask().GetAwaiter().GetResult();
+                        var result = engine.RecognizeAsync(softwareBitmap).AsTask().GetAwaiter().GetResult();
                         text = result == null ? string.Empty : result.Text;
                     }
                 }

@@ -361,10 +361,10 @@ namespace Sylerix
         private static bool IsOrderTextColor(int red, int green, int blue)
         {
             var orange = red > 92 && red - green > 32 && red - blue > 28;
-            var white = blue > 115 && blue - red > 32 && green < 205;
-            var green24 = green > 138 && green - red > 48 && green - blue > 52;
+            var bluish = blue > 115 && blue - red > 32 && green < 205;
+            var greenish = green > 138 && green - red > 48 && green - blue > 52;
             var darkPanelBorder = red > 145 && green > 95 && blue < 105 && red - blue > 45;
-            return orange || white || green24 || darkPanelBorder;
+            return orange || bluish || greenish || darkPanelBorder;
         }
 
         /// <summary>

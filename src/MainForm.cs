@@ -184,7 +184,7 @@ namespace Sylerix
                 Location = new Point(15, 46)
             };
 
-            Label method = new Label
+            Label libraryTitle = new Label
             {
                 Text = "料理库",
                 Font = new Font("Microsoft YaHei UI", 8F, FontStyle.Bold),
@@ -255,7 +255,7 @@ namespace Sylerix
 
             _sidebar.Controls.Add(title);
             _sidebar.Controls.Add(subtitle);
-            _sidebar.Controls.Add(method);
+            _sidebar.Controls.Add(libraryTitle);
             _sidebar.Controls.Add(_allButton);
             _sidebar.Controls.Add(_favoriteViewButton);
             _sidebar.Controls.Add(_activeViewButton);
@@ -1027,8 +1027,7 @@ namespace Sylerix
         private void PlaceHelperBesideMain(Form form)
         {
             Rectangle area = Screen.FromControl(this).WorkingArea;
-            int rightlessX = Left - form.Width - 8;
-            int x = rightlessX;
+            int x = Left - form.Width - 8;
             if (x < area.Left + 8) x = Right + 8;
             if (x + form.Width > area.Right - 350) x = area.Left + 8;
             // The main window's top is clamped so the helper window stays 8 px inside the work

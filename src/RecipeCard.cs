@@ -289,10 +289,10 @@ public sealed class RecipeCard : UserControl
         _copyButton.Location = new Point(_favoriteButton.Left - _copyButton.Width - 3, 6);
         _prerequisiteButton.Location = new Point(_copyButton.Left - _prerequisiteButton.Width - 3, 6);
         _variantCombo.Location = new Point(Width - _variantCombo.Width - 6, 69);
-        var leftLimit = _prerequisiteButton.Visible ? _prerequisiteButton : _copyButton;
+        var leftmostButton = _prerequisiteButton.Visible ? _prerequisiteButton : _copyButton;
         // The name stops 12 px short of the leftmost visible button and is never narrower than 70
         // px.
-        _nameLabel.Width = Math.Max(70, leftLimit.Left - 12);
+        _nameLabel.Width = Math.Max(70, leftmostButton.Left - 12);
         _ingredientLabel.Width = Math.Max(90, Width - 20);
         _variantHint.MaximumSize = new Size(Math.Max(75, (_variantCombo.Visible ? _variantCombo.Left : Width - 8) - 12), 18);
     }

@@ -160,12 +160,12 @@ namespace Sylerix
         protected override void WndProc(ref Message message)
         {
             const int wmNcHitTest = 0x0084;
-            const int httransparent = -1;
+            const int htTransparent = -1;
             // Answering HTTRANSPARENT to hit tests while locked also routes clicks to the window
             // beneath.
             if (_locked && message.Msg == wmNcHitTest)
             {
-                message.Result = new IntPtr(httransparent);
+                message.Result = new IntPtr(htTransparent);
                 return;
             }
             base.WndProc(ref message);
