@@ -1581,7 +1581,7 @@ namespace Sylerix
             }
             _settings.OverlayX = _overlay.Left;
             _settings.OverlayY = _overlay.Top;
-            _settings.OverlayWidth = 243;
+            _settings.OverlayWidth = RulerOverlayForm.GameRulerWidth;
             _settings.AlwaysOnTop = _topMostToggle.Checked;
             _settings.Favorites = _favorites.OrderBy(value => value).ToList();
             _settings.SearchHistory = new List<int>(_history);

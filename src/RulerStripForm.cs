@@ -54,7 +54,7 @@ namespace Sylerix
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
             AutoScaleMode = AutoScaleMode.None;
-            ClientSize = new Size(243, 40);
+            ClientSize = new Size(RulerOverlayForm.GameRulerWidth, RulerOverlayForm.OverlayHeight);
             Location = location;
             // Fuchsia is the transparency key, so every pixel left in this colour is see-through.
             BackColor = Color.Fuchsia;
@@ -116,7 +116,7 @@ namespace Sylerix
             // The bar is drawn at client y 28, so moving the form up 28 px puts the bar's top-left
             // on the reset point. For example, a reset point of (800, 600) places the form at
             // (800, 572).
-            Location = new Point(_resetPoint.X, _resetPoint.Y - 28);
+            Location = new Point(_resetPoint.X, _resetPoint.Y - RulerOverlayForm.BarTop);
             BringToFront();
         }
         /// <summary>
@@ -134,7 +134,7 @@ namespace Sylerix
             const uint swpNoActivate = 0x0010;
             // Re-applies the 243 × 40 pixel size once the window is shown, leaving position,
             // z-order and focus untouched.
-            SetWindowPos(Handle, IntPtr.Zero, 0, 0, 243, 40, swpNoMove | swpNoZOrder | swpNoActivate);
+            SetWindowPos(Handle, IntPtr.Zero, 0, 0, RulerOverlayForm.GameRulerWidth, RulerOverlayForm.OverlayHeight, swpNoMove | swpNoZOrder | swpNoActivate);
         }
 
         protected override CreateParams CreateParams
@@ -177,7 +177,7 @@ namespace Sylerix
             eventArgs.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             string info = _selection == null ? string.Empty : _selection.Recipe.itemName + " · " + _selection.Recipe.cookingMethod;
             // Stops 4 px short of the reset button so ellipsised text never runs under it.
-            Rectangle infoLayout = new Rectangle(0, 0, _resetButton.Left - 4, 18);
+            Rectangle infoLayout = new Rectangle(0, 0, _resetButton.Left - 4, RulerOverlayForm.InfoHeight);
             // A black copy offset by 1 px is drawn first and white on top, giving a shadow that
             // stays readable over any background.
             TextRenderer.DrawText(eventArgs.Graphics, info, _infoFont, new Rectangle(infoLayout.X + 1, infoLayout.Y + 1, infoLayout.Width, infoLayout.Height), Color.Black, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
@@ -199,7 +199,7 @@ namespace Sylerix
             {
                 using (SolidBrush fallback = new SolidBrush(Color.FromArgb(90, 90, 90)))
                 {
-                    eventArgs.Graphics.FillRectangle(fallback, 0, 28, 243, 12);
+                    eventArgs.Graphics.FillRectangle(fallback, 0, RulerOverlayForm.BarTop, RulerOverlayForm.GameRulerWidth, RulerOverlayForm.GameRulerHeight);
                 }
                 return;
             }
@@ -220,13 +220,13 @@ namespace Sylerix
                 end = Math.Max(x + 1, Math.Min(ClientSize.Width, end));
                 using (SolidBrush brush = new SolidBrush(Theme.SegmentColor(index)))
                 {
-                    eventArgs.Graphics.FillRectangle(brush, x, 28, end - x, 12);
+                    eventArgs.Graphics.FillRectangle(brush, x, RulerOverlayForm.BarTop, end - x, RulerOverlayForm.GameRulerHeight);
                 }
                 if (index > 0)
                 {
                     using (Pen separator = new Pen(Color.FromArgb(220, 255, 255, 255)))
                     {
-                        eventArgs.Graphics.DrawLine(separator, x, 28, x, 39);
+                        eventArgs.Graphics.DrawLine(separator, x, RulerOverlayForm.BarTop, x, 39);
                     }
                 }
                 x = end;
