@@ -177,7 +177,7 @@ namespace Sylerix
         /// </summary>
         private void CaptureCurrentPosition()
         {
-            Point? current = _currentPosition == null ? (Point?)null : _currentPosition();
+            Point? current = _currentPosition == null ? null : _currentPosition();
             if (!current.HasValue)
             {
                 MessageBox.Show(this, "请先显示至少一道料理标尺。", "Nogicook", MessageBoxButtons.OK, MessageBoxIcon.Information);
